@@ -1,0 +1,26 @@
+// Stands in for the SharpAdbClient package: a device as the ADB server lists it
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace SharpAdbClient
+{
+    public class DeviceData
+    {
+        public string Serial { get; set; }
+        public string Name { get; set; }
+
+        // A line a device: the serial, blanks, the state, then key:value fields such as device:NAME
+        internal static List<DeviceData> ParseList(string list)
+        {
+            return list.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(line => line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
+                .Select(fields => new DeviceData
+                {
+                    Serial = fields[0],
+                    Name = fields.Where(f => f.StartsWith("device:")).Select(f => f.Substring(7)).FirstOrDefault()
+                })
+                .ToList();
+        }
+    }
+}
