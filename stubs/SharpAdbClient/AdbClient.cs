@@ -12,7 +12,7 @@ namespace SharpAdbClient
         public static AdbClient Instance { get; } = new AdbClient();
 
         // Each call opens its own connection: the monitor's threads call them while the window does
-        private AdbSocket Open(string request)
+        internal AdbSocket Open(string request)
         {
             AdbSocket socket = new AdbSocket(new IPEndPoint(IPAddress.Loopback, AdbServerPort));
             socket.SendRequest(request);

@@ -1,6 +1,5 @@
 // Stands in for the SharpAdbClient package: starts the ADB server
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 
 namespace SharpAdbClient
@@ -18,9 +17,8 @@ namespace SharpAdbClient
         {
             try
             {
-                using (AdbSocket socket = new AdbSocket(new IPEndPoint(IPAddress.Loopback, AdbClient.AdbServerPort)))
+                using (AdbSocket socket = AdbClient.Instance.Open("host:version"))
                 {
-                    socket.SendRequest("host:version");
                     socket.ReadString();
                     return StartServerResult.AlreadyRunning;
                 }

@@ -10,7 +10,7 @@ namespace SharpAdbClient
         public string Serial { get; set; }
         public string Name { get; set; }
 
-        // A line a device: the serial, blanks, the state, then key:value fields such as device:NAME
+        // One line a device: the serial, blanks, the state, then key:value fields such as device:NAME
         internal static List<DeviceData> ParseList(string list)
         {
             return list.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
