@@ -1,6 +1,5 @@
 // Stands in for the SharpAdbClient package: the requests to the ADB server
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 
 namespace SharpAdbClient
