@@ -24,6 +24,7 @@ namespace ADB_Tool
     public partial class MainWindow : Window
     {
         DispatcherTimer dtClockTime = new DispatcherTimer();
+        private DeviceMonitor monitor;
         private List<string> spaceDIPs = new List<string>();
         private RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
@@ -45,10 +46,12 @@ namespace ADB_Tool
         public void TikTokStop()
         {
             if (dtClockTime.IsEnabled) dtClockTime.Stop();
+            if (monitor != null) monitor.Dispose();
         }
         private void MonitorConnections()
         {
-            var monitor = new DeviceMonitor(new AdbSocket(new IPEndPoint(IPAddress.Loopback, AdbClient.AdbServerPort)));
+            if (monitor != null && monitor.IsRunning) return; // keep the running monitor: a new one reports every device again
+            monitor = new DeviceMonitor(new AdbSocket(new IPEndPoint(IPAddress.Loopback, AdbClient.AdbServerPort)));
             monitor.DeviceConnected += this.OnDeviceConnected;
             monitor.Start();
 

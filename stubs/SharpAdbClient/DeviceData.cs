@@ -9,8 +9,9 @@ namespace SharpAdbClient
     {
         public string Serial { get; set; }
         public string Name { get; set; }
+        public string State { get; set; }
 
-        // One line a device: the serial, blanks, the state, then key:value fields such as device:NAME
+        // One line a device: the serial, blanks, the state (device once online), then key:value fields such as device:NAME
         internal static List<DeviceData> ParseList(string list)
         {
             return list.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
@@ -18,6 +19,7 @@ namespace SharpAdbClient
                 .Select(fields => new DeviceData
                 {
                     Serial = fields[0],
+                    State = fields[1],
                     Name = fields.Where(f => f.StartsWith("device:")).Select(f => f.Substring(7)).FirstOrDefault()
                 })
                 .ToList();

@@ -1,4 +1,4 @@
-// Stands in for the SharpAdbClient package: follows host:track-devices on a background thread, and its event's arguments
+// Stands in for the SharpAdbClient package: follows host:track-devices on a background thread until disposed, and its event's arguments
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,11 +6,13 @@ using System.Threading;
 
 namespace SharpAdbClient
 {
-    public class DeviceMonitor
+    public class DeviceMonitor : IDisposable
     {
         private AdbSocket socket;
 
         public event EventHandler<DeviceDataEventArgs> DeviceConnected;
+
+        public bool IsRunning { get; private set; }
 
         public DeviceMonitor(AdbSocket socket)
         {
@@ -20,10 +22,11 @@ namespace SharpAdbClient
         public void Start()
         {
             socket.SendRequest("host:track-devices");
+            IsRunning = true;
             new Thread(Monitor) { IsBackground = true }.Start();
         }
 
-        // Raise DeviceConnected for every serial that was not in the list before
+        // Raise DeviceConnected for every serial that was not online before
         private void Monitor()
         {
             List<string> serials = new List<string>();
@@ -31,7 +34,7 @@ namespace SharpAdbClient
             {
                 while (true)
                 {
-                    List<DeviceData> devices = DeviceData.ParseList(socket.ReadString());
+                    List<DeviceData> devices = DeviceData.ParseList(socket.ReadString()).Where(d => d.State == "device").ToList();
                     foreach (DeviceData device in devices.Where(d => !serials.Contains(d.Serial)))
                     {
                         DeviceConnected?.Invoke(this, new DeviceDataEventArgs { Device = device });
@@ -41,12 +44,18 @@ namespace SharpAdbClient
             }
             catch (Exception)
             {
-                // the server closed the connection or a handler threw: this monitor ends, not the program
+                // the server closed the connection, the monitor was disposed or a handler threw: this monitor ends, not the program
             }
             finally
             {
+                IsRunning = false;
                 socket.Dispose();
             }
+        }
+
+        public void Dispose()
+        {
+            socket.Dispose();
         }
     }
 
