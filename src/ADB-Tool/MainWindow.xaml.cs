@@ -51,9 +51,17 @@ namespace ADB_Tool
         private void MonitorConnections()
         {
             if (monitor != null && monitor.IsRunning) return; // keep the running monitor: a new one reports every device again
-            monitor = new DeviceMonitor(new AdbSocket(new IPEndPoint(IPAddress.Loopback, AdbClient.AdbServerPort)));
-            monitor.DeviceConnected += this.OnDeviceConnected;
-            monitor.Start();
+            try
+            {
+                monitor = new DeviceMonitor(new AdbSocket(new IPEndPoint(IPAddress.Loopback, AdbClient.AdbServerPort)));
+                monitor.DeviceConnected += this.OnDeviceConnected;
+                monitor.Start();
+            }
+            catch (Exception ex)
+            {
+                xBox.Items.Add(ex);
+                xBox.Items.Add("");
+            }
 
         }
         private void OnDeviceConnected(object sender, DeviceDataEventArgs e)
@@ -357,7 +365,15 @@ namespace ADB_Tool
 
         private void AddBtn_Click(object sender, RoutedEventArgs e)
         {
-            ManualConnection();
+            try
+            {
+                ManualConnection();
+            }
+            catch (Exception ex)
+            {
+                xBox.Items.Add(ex);
+                xBox.Items.Add("");
+            }
         }
 
         private void StopMonitoringBtn_Click(object sender, RoutedEventArgs e)
