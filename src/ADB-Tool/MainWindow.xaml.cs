@@ -293,7 +293,7 @@ namespace ADB_Tool
 
                 foreach (DeviceData device in devices)
                 {
-                    if (device.Serial.Contains(TBox.Text))
+                    if (device.Serial == TBox.Text || device.Serial.StartsWith(TBox.Text + ":")) // the serial is IP:port
                         isOK = true;
                 }
 
