@@ -67,7 +67,7 @@ namespace ADB_Tool
         private void OnDeviceConnected(object sender, DeviceDataEventArgs e)
         {
             ConsoleOutputReceiver receiver = new ConsoleOutputReceiver();
-            AdbClient.Instance.ExecuteRemoteCommand($@"monkey -p " + "ph.spacedesk.beta -c android.intent.category.LAUNCHER 1", e.Device, receiver);
+            AdbClient.Instance.ExecuteRemoteCommand("monkey -p " + "ph.spacedesk.beta -c android.intent.category.LAUNCHER 1", e.Device, receiver);
 
         }
         private void timer_Elapsed(object sender, EventArgs e)
