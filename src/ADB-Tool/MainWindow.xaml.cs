@@ -103,7 +103,7 @@ namespace ADB_Tool
                         if (subKey.GetValue("ClientDescription") != null)
                         {
                             string value = subKey.GetValue("ClientDescription").ToString();
-                            string tmpIP = Regex.Match(value.ToString(), @"\S*(?=:)").ToString();
+                            string tmpIP = Regex.Match(value, @"\S*(?=:)").ToString();
                             spaceDIPs.Add(tmpIP);
                         }
                         i++;
@@ -178,7 +178,7 @@ namespace ADB_Tool
 
                 foreach (DeviceData device in devices)
                 {
-                    xBox.Items.Add(device.Name + " " + device.Serial + "");
+                    xBox.Items.Add(device.Name + " " + device.Serial);
                 }
 
                 int i = 0;
