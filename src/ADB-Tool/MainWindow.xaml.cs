@@ -94,8 +94,6 @@ namespace ADB_Tool
                 {
                     string[] clientSubKeys = rkc.GetSubKeyNames();
 
-                    int i = 1;
-
                     foreach (string subKeyName in clientSubKeys)
                     {
                         clientSubKeysLocation = @"SOFTWARE\datronicsoft\spacedesk\" + subKeyName;
@@ -106,8 +104,6 @@ namespace ADB_Tool
                             string tmpIP = Regex.Match(value, @"\S*(?=:)").ToString();
                             spaceDIPs.Add(tmpIP);
                         }
-                        i++;
-
                     }
 
                 }
@@ -124,7 +120,7 @@ namespace ADB_Tool
             {
                
                 AdbServer server = new AdbServer();
-                var result = server.StartServer(@"C:\apps\ADBTool\exe\adb.exe", restartServerIfNewer: false);
+                server.StartServer(@"C:\apps\ADBTool\exe\adb.exe", restartServerIfNewer: false);
 
                 foreach (string aSpaceDIP in spaceDIPs)
                 {
